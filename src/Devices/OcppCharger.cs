@@ -27,7 +27,7 @@ namespace SOLNOTEC.Devices
         /// </summary>
         public const string cLimit = "limit";
         /// <summary>
-        /// Command ids: setCommand maps cRestart to amm.akz and cUnlock to amm.ala, and derive
+        /// Command ids: setCommand maps cRestart to amm.clearLimit and cUnlock to amm.unlock, and derive
         /// disables cUnlock while isRunning is true.
         /// </summary>
         public const string cRestart = "restart";
@@ -917,12 +917,12 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("OcppCharger " + ID + " setStart");
             // Nothing is sent and no state changes when amm is null.
-            amm?.akx(this);
+            amm?.remoteStart(this);
         }
         public override void setStop()
         {
             onConsole?.Invoke("OcppCharger " + ID + " setStop");
-            amm?.aky(this);
+            amm?.remoteStop(this);
         }
 
         // Settings
@@ -932,7 +932,7 @@ namespace SOLNOTEC.Devices
 
             // Only the availability setting is handled. The switch shown in settings follows
             // ocppStatus, so it moves only after a status report changes that value.
-            if (id == cAvailable) amm?.akw(this, on);
+            if (id == cAvailable) amm?.setLocalList(this, on);
         }
         // Value settings
         public override void setSettingValue(string id, double value)
@@ -945,7 +945,7 @@ namespace SOLNOTEC.Devices
             // 2 gives 6. limitAmps itself is not changed here.
             var clamped = System.Math.Max(6, System.Math.Min(maxAmps, System.Math.Round(value)));
 
-            amm?.akw(this, clamped);
+            amm?.setLimit(this, clamped);
         }
 
         // Commands
@@ -954,8 +954,8 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("OcppCharger " + ID + " setCommand " + id);
 
             // Unknown command ids are ignored.
-            if (id == cRestart) amm?.akz(this);
-            else if (id == cUnlock) amm?.ala(this);
+            if (id == cRestart) amm?.clearLimit(this);
+            else if (id == cUnlock) amm?.unlock(this);
         }
     }
 }

@@ -277,7 +277,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke(string.Format("OCPP:GetCharger:{0}:{1}", cpId, connector));
             int conn = System.Math.Max(1, connector); // connectorId 0 is the station itself in OCPP
-            string id = connector <= 1 ? cpId : string.Format("{0}:{1}", cpId, connector);
+            string id = connector <= 1 ? cpId : string.Format("{0}#{1}", cpId, connector);
             OcppCharger c;
             lock (Devices)
             {
@@ -440,7 +440,7 @@ namespace SOLNOTEC.Devices
         private JObject handleBoot(string cpId, JObject payload)
         {
             onConsole?.Invoke("OCPP:HandleBoot:" + cpId);
-            string[] ids = new string[] { OcppCharger.text(payload["chargePointModel"]), OcppCharger.text(payload["chargePointVendor"]),
+            string[] ids = new string[] { OcppCharger.text(payload["chargePointVendor"]), OcppCharger.text(payload["chargePointModel"]),
                 OcppCharger.text(payload["chargeBoxSerialNumber"]) ?? OcppCharger.text(payload["chargePointSerialNumber"]), OcppCharger.text(payload["firmwareVersion"]) };
             lock (_bootIdentity) _bootIdentity[cpId] = ids;
             getCharger(cpId, 1); // the bare-station socket always stands for connector 1

@@ -88,6 +88,21 @@ namespace SOLNOTEC.SDK.Platform
 
         public Action<CPLLCSDKPairedAppliance> onApplied;
 
+        public CPLLCSDKPairedAppliance(CPLLCSDKPlatform owner, SOLNOTECApplianceDevice device, bool testing, Action<CPLLCSDKPairedAppliance> init) : base(owner, device.ID) {
+            this.Device = device;
+            setAppliance(device);
+            Base = this;
+            Entity = this;
+            _module = "CPLLCSDKPairedAppliance";
+            isTesting = testing;
+            Settings.isTesting = testing;
+            this.UxCategory = Definitions.DeviceUxCategory.Appliance;
+
+            // init runs once the SDK appliance exists, before the host applies anything.
+            setSdkDevice(new CPLLCSDKDeviceAppliance(Base, getAppliance()));
+            init?.Invoke(this);
+        }
+
         private SOLNOTECApplianceDevice getAppliance() { return applianceDevice; }
         private void setAppliance(SOLNOTECApplianceDevice value) { applianceDevice = value; }
 
@@ -185,6 +200,21 @@ namespace SOLNOTEC.SDK.Platform
         /// </summary>
         private readonly List<string[]> displayLines;
         public Action<CPLLCSDKPairedBinarySensor> onApplied;
+
+        public CPLLCSDKPairedBinarySensor(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, List<string[]> lines, bool testing = false) : base(owner, device.ID) {
+            this.Device = device;
+            setSensor(device);
+            Base = this;
+            Entity = this;
+            _module = "CPLLCSDKPairedBinarySensor";
+            isTesting = testing;
+            Settings.isTesting = testing;
+            this.UxCategory = Definitions.DeviceUxCategory.Sensor;
+            // The lines are the caller's {title, short title, text} entries, shown once applied.
+            displayLines = lines;
+
+            setSdkDevice(new CPLLCSDKDeviceRelay(Base, getSensor()));
+        }
 
         private SOLNOTECRelayDevice getSensor() { return sensorDevice; }
         private void setSensor(SOLNOTECRelayDevice value) { sensorDevice = value; }

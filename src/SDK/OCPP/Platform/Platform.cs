@@ -244,10 +244,10 @@ namespace SOLNOTEC.SDK.OCPP.Platform
                 OcppCharger device = findCharger(appliance);
                 // A saved value below 6.0 means no limit has been stored, since 0.0 is the seed
                 // and 6 A is the configured minimum. A value of 16.0 is preset on the charger, and
-                // it is also sent as setting "1" only while the charger is connected.
+                // it is also sent as setting OcppCharger.cLimit only while the charger is connected.
                 if (device == null || pending < 6.0 || device.ani) { return; }
                 device.presetLimit(pending);
-                if (device.isConnected) { device.setSettingValue("1", pending); }
+                if (device.isConnected) { device.setSettingValue(OcppCharger.cLimit, pending); }
                 onUpdate(device);
             } catch (Exception ex) { onException("OCPP Central.Applied", ex); }
         }
