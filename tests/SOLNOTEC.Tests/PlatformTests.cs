@@ -170,6 +170,19 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
+        public void DebugFlagTurnsThePlatformConsoleOnAndOff()
+        {
+            var p = new Platform(new DriverControllerCreationArgs(), new DriverImplementationResources());
+            owned.Add(p);
+            Assert.Null(p.onConsole);
+            string flag = Path.Combine(folder.Root, "user", "DriverLogs");
+            File.WriteAllText(flag, string.Empty);
+            Wait.Until(() => p.onConsole != null && p.gmp(), "debug up");
+            File.Delete(flag);
+            Wait.Until(() => p.onConsole == null && !p.gmp(), "debug stopped");
+        }
+
+        [Fact]
         public async Task DialInThroughLinkAndRefusals()
         {
             var central = new SOLNOTEC.Devices.SOLNOTECOcpp();

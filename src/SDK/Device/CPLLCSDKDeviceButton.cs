@@ -1,6 +1,6 @@
 /*
  * Shows a button on its owner's entity: the configuration that the owner's settings prompt for,
- * attributes for its name, its text and its availability, a press command and a pressed event.
+ * attributes for its name, its text and its availability, and a pressed event.
  * The owner's Trigger, on a press the host reports, raises the event through triggerEvent; once
  * disposed, the button raises it no more.
  */
@@ -16,7 +16,6 @@ using SOLNOTEC.SDK.Platform;
 namespace SOLNOTEC.SDK.Device
 {
     public class CPLLCSDKDeviceButton : IDisposable {
-        public const string cPress = "press";
         public const string ePressed = "pressed";
 
         private ICPLLCOwner buttonOwner;
@@ -81,9 +80,6 @@ namespace SOLNOTEC.SDK.Device
 
         public void establishActions() {
             onConsole?.Invoke($"CPLLCSDKDeviceButton.establishActions() {getButton().Name}");
-            if (!getOwner().Settings.hasActions) { return; }
-            getOwner().Entity.AddCommand(cPress, value => triggerEvent());
-            getOwner().eDict[cPress] = "command";
         }
 
         public void establishEvents() {
