@@ -7,9 +7,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Reflection;
-using System.Threading;
 
-using Crestron.SimplSharp.CrestronIO;
 using SOLNOTEC.License;
 using Xunit;
 
@@ -18,15 +16,12 @@ namespace SOLNOTEC.Tests
     [Collection("AppFolder")]
     public class DebugSwitchTests : IDisposable
     {
-        private readonly string savedFolder = Environment.GetEnvironmentVariable(ApplicationFolder.Variable);
-        private readonly string root = Path.Combine(Path.GetTempPath(), "dbgswitch-" + Guid.NewGuid().ToString("N"));
+        private readonly AppFolder folder = new AppFolder();
         private readonly ConcurrentQueue<bool> changes = new ConcurrentQueue<bool>();
         private readonly SOLNOTECDebugSwitch debug;
 
         public DebugSwitchTests()
         {
-            Directory.CreateDirectory(Path.Combine(root, "user"));
-            Environment.SetEnvironmentVariable(ApplicationFolder.Variable, root);
             debug = new SOLNOTECDebugSwitch(Assembly.GetExecutingAssembly(), "Test", false);
             debug.onChanged = changes.Enqueue;
         }
@@ -34,15 +29,7 @@ namespace SOLNOTEC.Tests
         public void Dispose()
         {
             debug.Dispose();
-            Environment.SetEnvironmentVariable(ApplicationFolder.Variable, savedFolder);
-            Directory.Delete(root, true);
-        }
-
-        // Polls the condition for up to 5 seconds
-        private static bool waitFor(Func<bool> condition)
-        {
-            for (var i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
-            return condition();
+            folder.Dispose();
         }
 
         [Theory]
@@ -51,15 +38,15 @@ namespace SOLNOTEC.Tests
         public void FlagFileTurnsOnWhilePresent(bool namedAfterAssembly, bool beforeStart)
         {
             var name = namedAfterAssembly ? Assembly.GetExecutingAssembly().GetName().Name : "DriverLogs";
-            var file = Path.Combine(root, "user", name);
+            var file = Path.Combine(folder.Root, "user", name);
 
             if (beforeStart) File.WriteAllText(file, "");
             debug.Start();
             if (!beforeStart) File.WriteAllText(file, "");
 
-            Assert.True(waitFor(() => debug.isOn));
+            Wait.Until(() => debug.isOn, "on");
             File.Delete(file);
-            Assert.True(waitFor(() => !debug.isOn));
+            Wait.Until(() => !debug.isOn, "off");
             Assert.Equal(new[] { true, false }, changes.ToArray());
         }
 

@@ -11,7 +11,6 @@ using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
-using Crestron.SimplSharp.CrestronIO;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Device;
 using SOLNOTEC.SDK.Platform;
@@ -22,8 +21,7 @@ namespace SOLNOTEC.Tests
     [Collection("AppFolder")]
     public class SdkPiecesTests : IDisposable
     {
-        private readonly string savedFolder = Environment.GetEnvironmentVariable(ApplicationFolder.Variable);
-        private readonly string root = Path.Combine(Path.GetTempPath(), "sdkpieces-" + Guid.NewGuid().ToString("N"));
+        private readonly AppFolder folder = new AppFolder();
         private readonly Host host;
         private readonly List<string> raised = new List<string>();
 
@@ -53,16 +51,13 @@ namespace SOLNOTEC.Tests
 
         public SdkPiecesTests()
         {
-            Directory.CreateDirectory(Path.Combine(root, "user"));
-            Environment.SetEnvironmentVariable(ApplicationFolder.Variable, root);
             host = new Host();
         }
 
         public void Dispose()
         {
             host.Dispose();
-            Environment.SetEnvironmentVariable(ApplicationFolder.Variable, savedFolder);
-            Directory.Delete(root, true);
+            folder.Dispose();
         }
 
         private static void applyInitial(DriverEntity entity)
