@@ -144,7 +144,9 @@ namespace SOLNOTEC.Tests
             Wait.Until(() => !listening(port), "closed");
 
             var again = start();
-            var c2 = await boot();
+            // Connected without booting, the charger pairs once its status is asked for
+            var c2 = await TestCharger.Connect(port, "/ocpp/CP01");
+            owned.Add(c2);
             attribute(entity(again, "CP01"), "limit", 16.0);
             c2.WaitCall("SetChargingProfile", a => (double)a["csChargingProfiles"]["chargingSchedule"]["chargingSchedulePeriod"][0]["limit"] == 16);
         }
