@@ -17,8 +17,6 @@ namespace SOLNOTEC.SDK.Platform
 {
     public class CPLLCIO
     {
-        private readonly DriverControllerCreationArgs creationArgs;
-        private readonly DriverImplementationResources resources;
         private readonly Dictionary<string, DriverEntityValue?> applied = new Dictionary<string, DriverEntityValue?>();
 
         public Action<string> onConsole;
@@ -27,9 +25,8 @@ namespace SOLNOTEC.SDK.Platform
         public DataDrivenConfigurationArgs Args { get; } = new DataDrivenConfigurationArgs();
         public DataDrivenConfigurationController ConfigurationController { get; set; }
 
+        // The builder needs nothing yet of the host's creation arguments and resources
         public CPLLCIO(DriverControllerCreationArgs args, DriverImplementationResources resources) {
-            creationArgs = args;
-            this.resources = resources;
         }
 
         public void addStep(string id) {
