@@ -92,6 +92,9 @@ namespace SOLNOTEC.Tests
             entity(p, "CP01#2");
             c.Socket.Abort();
             attribute(e, "status", "offline");
+            // The link and the Available switch are two attributes: the switch keeps the last report
+            attribute(e, "isAvailable", false);
+            Assert.Equal(true, e.Attributes["available"]?.Value);
         }
 
         [Fact]

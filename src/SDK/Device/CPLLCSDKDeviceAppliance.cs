@@ -80,7 +80,7 @@ namespace SOLNOTEC.SDK.Device
                 live("name", appliance.Name);
                 live("manufacturer", appliance.Manufacturer);
                 live("model", appliance.Model);
-                live("available", appliance.isAvailable);
+                live("isAvailable", appliance.isAvailable);
                 live("on", appliance.isOn);
                 live("status", appliance.status.ToString());
                 live("statusText", appliance.statusText);

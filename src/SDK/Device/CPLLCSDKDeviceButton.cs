@@ -36,8 +36,9 @@ namespace SOLNOTEC.SDK.Device
         private SOLNOTECButtonDevice getButton() { return buttonDevice; }
         private void setButton(SOLNOTECButtonDevice value) { buttonDevice = value; }
 
-        // Gives the entity a configuration with an item for each prompt flag set (0 / 1 for the
-        // yes-no ones), its defaults from the def flags; apply handles what the host applies.
+        // Gives the entity a configuration with the Home and Room items (0 / 1) when the settings
+        // prompt for the screen, their defaults from defHome and defRoom; apply handles what the
+        // host applies.
         public void establishAttributes(Func<DataDrivenConfigurationController.ApplyConfigurationAction, string, IDictionary<string, DriverEntityValue?>, ConfigurationItemErrors> apply) {
             onConsole?.Invoke($"CPLLCSDKDeviceButton.establishAttributes() {getButton().Name}");
             CPLLCSDKSettings s = getOwner().Settings;
@@ -48,11 +49,6 @@ namespace SOLNOTEC.SDK.Device
                 io.addNumber("Home", "Home", "Show on the home screen (1) or not (0).", s.defHome ? 1 : 0, 0, 1, false, false);
                 io.addNumber("Room", "Room", "Show in the room (1) or not (0).", s.defRoom ? 1 : 0, 0, 1, false, false);
             }
-            if (s.promptClick) { io.addNumber("Click", "Click", "Press on a click (1) or not (0).", s.defClick ? 1 : 0, 0, 1, false, false); }
-            if (s.promptFeedback) { io.addNumber("Feedback", "Feedback", "Show feedback (1) or not (0).", s.defFeedback ? 1 : 0, 0, 1, false, false); }
-            if (s.promptTileOnly) { io.addNumber("TileOnly", "Tile only", "Show as a tile only (1) or not (0).", s.defTileOnly ? 1 : 0, 0, 1, false, false); }
-            if (s.promptAuto) { io.addString("Auto", "Auto", "Automatic layout.", s.defAuto, false, false); }
-            if (s.promptPolling) { io.addNumber("Polling", "Polling", "Seconds between polls.", getButton().pollingSeconds, getButton().pollingMin, getButton().pollingMax, false, false); }
             CPLLCIO.fillIn(io.Args.Definition.Items);
             getOwner().Entity.ConfigurationController = new DelegateDataDrivenConfigurationController(io.Args, apply);
             io.ConfigurationController = getOwner().Entity.ConfigurationController;
@@ -106,7 +102,7 @@ namespace SOLNOTEC.SDK.Device
         // Pushes the availability; the entity passes it on only when it changed
         public void updateUI() {
             onConsole?.Invoke($"CPLLCSDKDeviceButton.updateUI() {getButton().Name}");
-            getOwner().nd.setLive("available", getButton().isAvailable);
+            getOwner().nd.setLive("isAvailable", getButton().isAvailable);
         }
 
         public void Dispose() {

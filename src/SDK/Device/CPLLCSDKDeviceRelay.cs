@@ -71,7 +71,7 @@ namespace SOLNOTEC.SDK.Device
         public void update() {
             onConsole?.Invoke($"CPLLCSDKDeviceRelay.update() {getRelay().Name}");
             getOwner().nd.setLive("on", getRelay().isOn);
-            getOwner().nd.setLive("available", getRelay().isAvailable);
+            getOwner().nd.setLive("isAvailable", getRelay().isAvailable);
         }
 
         public void updateUIInitialize() { update(); }
