@@ -6,8 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -130,10 +128,7 @@ namespace SOLNOTEC.Tests
         [Fact]
         public async Task Loopback_ClientWebSocket_WholeAndFragmentedMessages_ThenClose()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = TestCharger.FreePort();
 
             using SOLNOTECTcpListener listener = new SOLNOTECTcpListener { multiClient = true };
             using CPLLCWSServer server = new CPLLCWSServer();
