@@ -618,6 +618,7 @@ namespace SOLNOTEC.Devices
                         CallContext waiting;
                         if (_pending.TryGetValue(waitingMid, out waiting) && (DateTime.UtcNow - waiting.attempted).TotalSeconds < 30) return;
                         _awaiting.Remove(cpId); // the waiting Call timed out and is abandoned
+                        _pending.Remove(waitingMid);
                         if (waiting != null) { ctxdone = waiting.done; waiting.done = null; }
                     }
                     Queue<string> q;
@@ -692,7 +693,7 @@ namespace SOLNOTEC.Devices
             ctype = error ?? result?["status"]?.ToString() ?? string.Empty;
             onConsole?.Invoke("OCPP:Outcome:" + cpId + ":" + ctx.action + ":" + ctype);
             ctx.reported = ctype;
-            confirmed = error == null && (ctype == "Accepted" || ctype == "Success" || ctype == "" || ctype == "RebootRequired" || ctype == "NotSupported");
+            confirmed = error == null && (ctype == "Accepted" || ctype == "Success" || ctype == "" || ctype == "RebootRequired");
             if (ctx.action == "SetChargingProfile" && confirmed && ctx.charger != null)
             {
                 ctx.charger.ank(ctx.limit);
@@ -745,7 +746,7 @@ namespace SOLNOTEC.Devices
             };
             sendCall(charger.identity, "SetChargingProfile", new JObject
             {
-                { "connectorId", charger.connectorId },
+                { "connectorId", 0 }, // a ChargePointMaxProfile is only taken for the station as a whole
                 { "csChargingProfiles", new JObject
                     {
                         { "chargingProfileId", 1 },

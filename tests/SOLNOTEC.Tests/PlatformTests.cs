@@ -133,13 +133,20 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public async Task AcceptedLimitIsSavedAndRestoredAfterRestart()
+        public async Task OnlyAcceptedLimitIsSavedAndRestoredAfterRestart()
         {
             var p = start();
             var c = await boot();
             var e = entity(p, "CP01");
+            lock (c.Calls) c.Answer["SetChargingProfile"] = "NotSupported";
+            e.RunCommand("limit", v(20.0));
+            c.WaitCall("SetChargingProfile", a => (double)a["csChargingProfiles"]["chargingSchedule"]["chargingSchedulePeriod"][0]["limit"] == 20);
+            System.Threading.Thread.Sleep(300);
+            Assert.Equal(32.0, e.Attributes["limit"]?.Value);
+            lock (c.Calls) c.Answer.Clear();
             e.RunCommand("limit", v(16.0));
-            c.WaitCall("SetChargingProfile", a => (double)a["csChargingProfiles"]["chargingSchedule"]["chargingSchedulePeriod"][0]["limit"] == 16);
+            // The station-wide max profile goes to connector 0
+            c.WaitCall("SetChargingProfile", a => (double)a["csChargingProfiles"]["chargingSchedule"]["chargingSchedulePeriod"][0]["limit"] == 16 && (int)a["connectorId"] == 0);
             attribute(e, "limit", 16.0);
             Wait.Until(() => Directory.GetFiles(Path.Combine(folder.Root, "user")).Length > 0, "saved");
             c.Dispose();
@@ -164,6 +171,13 @@ namespace SOLNOTEC.Tests
             System.Threading.Thread.Sleep(300);
             Assert.False(p.Attributes.ContainsKey("Linked"));
 
+            // A busy port fails the link and its retry 5 s later; the next apply links again
+            var busy = new TcpListener(System.Net.IPAddress.Any, port);
+            busy.Start();
+            Assert.Null(apply(p, new Dictionary<string, DriverEntityValue?> { { "Port", v(port) } }));
+            System.Threading.Thread.Sleep(7000);
+            Assert.Equal(false, p.Attributes["Linked"]?.Value);
+            busy.Stop();
             Assert.Null(apply(p, new Dictionary<string, DriverEntityValue?> { { "Port", v(port) } }));
             Wait.Until(() => listening(port), "listening");
             attribute(p, "Linked", true);

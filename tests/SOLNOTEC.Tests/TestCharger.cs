@@ -12,11 +12,12 @@ using Newtonsoft.Json.Linq;
 
 namespace SOLNOTEC.Tests
 {
-    // A charger on loopback: sends Calls and awaits their results, records the central's Calls and answers them Accepted
+    // A charger on loopback: sends Calls and awaits their results, records the central's Calls and answers them Accepted, or with the status Answer gives their action
     public sealed class TestCharger : IDisposable
     {
         public readonly ClientWebSocket Socket = new ClientWebSocket();
         public readonly List<JArray> Calls = new List<JArray>();
+        public readonly Dictionary<string, string> Answer = new Dictionary<string, string>();
         private readonly Dictionary<string, TaskCompletionSource<JArray>> waiting = new Dictionary<string, TaskCompletionSource<JArray>>();
         private readonly SemaphoreSlim sending = new SemaphoreSlim(1);
         private int next;
@@ -83,8 +84,9 @@ namespace SOLNOTEC.Tests
                     var frame = JArray.Parse(Encoding.UTF8.GetString(text.ToArray()));
                     if ((int)frame[0] == 2)
                     {
-                        lock (Calls) Calls.Add(frame);
-                        await Send(new JArray { 3, frame[1], new JObject { { "status", "Accepted" } } }.ToString(Newtonsoft.Json.Formatting.None));
+                        string status;
+                        lock (Calls) { Calls.Add(frame); if (!Answer.TryGetValue((string)frame[2], out status)) status = "Accepted"; }
+                        await Send(new JArray { 3, frame[1], new JObject { { "status", status } } }.ToString(Newtonsoft.Json.Formatting.None));
                         continue;
                     }
                     TaskCompletionSource<JArray> done;

@@ -162,10 +162,10 @@ namespace SOLNOTEC.SDK.OCPP.Platform
                     onConsole?.Invoke("OCPP Central @" + central.address(string.Empty) + " addr");
                 } else {
                     // When the first Link fails, linkAgain receives an action that repeats the
-                    // same Link call and then calls linkDone without checking the result.
+                    // same Link call; only a link that succeeds is done, and a failed one lets the
+                    // next apply link again.
                     linkAgain(() => {
-                        central.Link(port, path, amps);
-                        linkDone();
+                        if (central.Link(port, path, amps)) { linkDone(); } else { isLinked = false; }
                     });
                 }
 
