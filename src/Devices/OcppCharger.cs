@@ -1,12 +1,14 @@
 /*
  * Keeps the live state of one charge-point connector and turns it into the generic appliance view
- * that the base class exposes. The owning module feeds it through the internal methods anl, anj,
- * anm, anp and ank as messages arrive, and each one updates fields under the amn lock. The
+ * that the base class exposes. The owning module feeds it through the internal methods
+ * connectionChanged, maxAmpsReported, recordVersion, connectorStatus, transactionStarted,
+ * transactionStopped, transactionSeen, meterValues and limitApplied as messages arrive, and each
+ * one updates fields under the stateLock lock. The
  * published fields (availability, status, stage, text, details and which controls are enabled) are
  * written only by derive. The constructor and presetLimit call derive, so after any other update
  * derive must run again before the view changes. A connector status update returns the alert it
- * raised. User actions from the app are not applied here; they are forwarded to amm and dropped
- * when amm is null.
+ * raised. User actions from the app are not applied here; they are forwarded to central and dropped
+ * when central is null.
  */
 using SOLNOTEC.BaseClass;
 using Newtonsoft.Json.Linq;
@@ -27,7 +29,7 @@ namespace SOLNOTEC.Devices
         /// </summary>
         public const string cLimit = "limit";
         /// <summary>
-        /// Command ids: setCommand maps cRestart to amm.clearLimit and cUnlock to amm.unlock, and derive
+        /// Command ids: setCommand maps cRestart to central.clearLimit and cUnlock to central.unlock, and derive
         /// disables cUnlock while isRunning is true.
         /// </summary>
         public const string cRestart = "restart";
@@ -43,7 +45,7 @@ namespace SOLNOTEC.Devices
         public const string cFault = "Fault";
 
         // Back reference to the module that talks to the charge point
-        internal SOLNOTECOcpp amm;
+        internal SOLNOTECOcpp central;
 
         // State
         private string chargerIdentity;               // Identity
@@ -55,14 +57,14 @@ namespace SOLNOTEC.Devices
         /// </summary>
         private string currentStatus = string.Empty; // OCPP status (Available, Charging, SuspendedEV, ...)
         /// <summary>
-        /// Never empty after anj, which stores NoError when the reported code is null or empty;
+        /// Never empty after connectorStatus, which stores NoError when the reported code is null or empty;
         /// detailLines adds a Port Error line only when the code differs from NoError.
         /// </summary>
         private string currentError = "NoError";    // OCPP error code
         private string currentErrorInfo = string.Empty;  // OCPP free vendor error text
 
         /// <summary>
-        /// Changed only through anl(bool); when it is false, derive reports offline and disables
+        /// Changed only through connectionChanged; when it is false, derive reports offline and disables
         /// every control.
         /// </summary>
         private bool connected;               // Charge point seen
@@ -96,12 +98,12 @@ namespace SOLNOTEC.Devices
         private double? lastSoc;              // State of charge
 
         /// <summary>
-        /// In amps. presetLimit and setSettingValue keep values between 6 and maxAmps, but ank
+        /// In amps. presetLimit and setSettingValue keep values between 6 and maxAmps, but limitApplied
         /// stores whatever it is given.
         /// </summary>
         private double currentLimit;             // Current/last limit written
         /// <summary>
-        /// Default until the charger reports its own maximum; anl(int) never lets it fall below 6.
+        /// Default until the charger reports its own maximum; maxAmpsReported never lets it fall below 6.
         /// </summary>
         private int maxRate = 32;            // MaxRateValue
 
@@ -111,17 +113,17 @@ namespace SOLNOTEC.Devices
         /// </summary>
         private bool seenOnce;               // Seen at least once (suppress first-pass alert)
         /// <summary>
-        /// Lets anm refuse to adopt again a transaction id that has just ended.
+        /// Lets transactionSeen refuse to adopt again a transaction id that has just ended.
         /// </summary>
         private int? lastTransaction;                 // Transaction that last ended
         /// <summary>
-        /// Set true by ank and presetLimit; nothing in this class clears it.
+        /// Set true by limitApplied and presetLimit; nothing in this class clears it.
         /// </summary>
-        internal bool ani;               // Limit set here and held
+        internal bool limitHeld;               // Limit set here and held
 
 
         // For protecting data while setting or using and can't
-        internal readonly object amn = new object();
+        internal readonly object stateLock = new object();
 
         // Constructor for the OCPP charger
         public OcppCharger(string identity, int connector)
@@ -136,7 +138,7 @@ namespace SOLNOTEC.Devices
             // while connector 0 or 1 gives plain CP01 for both.
             Name = connector <= 1 ? identity : string.Format("{0} (connector {1})", identity, connector);
             
-            // Replaced by anj when the boot data carries a non-empty vendor.
+            // Replaced by recordVersion when the boot data carries a non-empty vendor.
             Manufacturer = "OCPP";
             applianceType = "EV Charger";
             
@@ -147,7 +149,7 @@ namespace SOLNOTEC.Devices
             hasStart = true;
             hasStop = true;
 
-            // The three alert names that anj can return.
+            // The three alert names that connectorStatus can return.
             alerts = new List<string>()
             {
                 cPluggedIn,
@@ -398,47 +400,47 @@ namespace SOLNOTEC.Devices
         }
 
         // Connection
-        internal void anl(bool b)
+        internal void connectionChanged(bool connected)
         {
-            onConsole?.Invoke(string.Format("{0} Connected {1}", ID, b));
+            onConsole?.Invoke(string.Format("{0} Connected {1}", ID, connected));
 
-            lock (amn)
+            lock (stateLock)
             {
                 // Only the flag changes here; derive must run for isAvailable, status and the
                 // controls to follow it.
-                setConnected(b);
+                setConnected(connected);
             }
         }
 
         // Record version data from the Boot Notification
-        internal void anj(string b, string d, string e, string g)
+        internal void recordVersion(string vendor, string model, string serial, string firmware)
         {
-            onConsole?.Invoke("OcppCharger " + ID + " Version Data " + b + " " + d + " " + e + " " + g);
+            onConsole?.Invoke("OcppCharger " + ID + " Version Data " + vendor + " " + model + " " + serial + " " + firmware);
 
-            lock (amn)
+            lock (stateLock)
             {
                 // Each field is replaced only by a non-empty value, so a partial boot message
                 // keeps earlier values; stored values are trimmed.
-                if (string.IsNullOrEmpty(b) == false) Manufacturer = b.Trim();
-                if (string.IsNullOrEmpty(d) == false) Model = d.Trim();
-                if (string.IsNullOrEmpty(e) == false) SerialNumber = e.Trim();
-                if (string.IsNullOrEmpty(g) == false) FirmwareVersion = g.Trim();
+                if (string.IsNullOrEmpty(vendor) == false) Manufacturer = vendor.Trim();
+                if (string.IsNullOrEmpty(model) == false) Model = model.Trim();
+                if (string.IsNullOrEmpty(serial) == false) SerialNumber = serial.Trim();
+                if (string.IsNullOrEmpty(firmware) == false) FirmwareVersion = firmware.Trim();
             }
         }
 
         // Max amps reported by the charger; a limit at or above the old maximum follows the new one
-        internal void anl(int b)
+        internal void maxAmpsReported(int reported)
         {
-            onConsole?.Invoke(string.Format("{0} Max Amps, Amps: {1}", ID, b));
+            onConsole?.Invoke(string.Format("{0} Max Amps, Amps: {1}", ID, reported));
 
-            lock (amn)
+            lock (stateLock)
             {
                 // The old maximum is read first so that a limit sitting at the old ceiling can be
                 // told apart from a lower user choice.
                 var maxBefore = maxAmps;
 
                 // A reported maximum below 6 A is raised to 6, which matches the settings floor.
-                setMaxAmps(Math.Max(6, b));
+                setMaxAmps(Math.Max(6, reported));
 
                 // Examples with an old maximum of 32: limit 32 and new max 40 gives 40; limit 32
                 // and new max 16 gives 16; limit 20 and new max 40 keeps 20; limit 20 and new max
@@ -448,11 +450,11 @@ namespace SOLNOTEC.Devices
         }
 
         // Connector Status, returns the alert raised if any
-        internal string anj(string b, string d, string e)
+        internal string connectorStatus(string status, string error, string info)
         {
-            onConsole?.Invoke("OcppCharger " + ID + " Connector Status " + b + " " + d + " " + e);
+            onConsole?.Invoke("OcppCharger " + ID + " Connector Status " + status + " " + error + " " + info);
 
-            lock (amn)
+            lock (stateLock)
             {
                 string raised;
                 // Both earlier states are captured before the update so that the edges can be
@@ -462,9 +464,9 @@ namespace SOLNOTEC.Devices
 
                 // A null status is stored as empty text and a missing error code as NoError, so
                 // later comparisons never meet null.
-                setOcppStatus(b ?? string.Empty);
-                setErrorCode(string.IsNullOrEmpty(d) ? "NoError" : d);
-                setErrorInfo(e ?? string.Empty);
+                setOcppStatus(status ?? string.Empty);
+                setErrorCode(string.IsNullOrEmpty(error) ? "NoError" : error);
+                setErrorInfo(info ?? string.Empty);
 
                 // Unavailable, Faulted and Reserved leave the plugged-in state as it was
                 if (ocppStatus != "Unavailable" && ocppStatus != "Faulted" && ocppStatus != "Reserved")
@@ -477,7 +479,7 @@ namespace SOLNOTEC.Devices
                 // Back at Available the session is over
                 if (ocppStatus == "Available")
                 {
-                    // Keeps the ending id so that a late anm call carrying it is ignored.
+                    // Keeps the ending id so that a late transactionSeen call carrying it is ignored.
                     if (transactionId != null) lastTransaction = transactionId;
 
                     setTransactionId(null);
@@ -517,28 +519,28 @@ namespace SOLNOTEC.Devices
         }
 
         // Transaction started: id, meter at start and start time
-        internal void anj(int b, double d, DateTime e)
+        internal void transactionStarted(int id, double meterStart, DateTime start)
         {
-            onConsole?.Invoke(string.Format("{0} Tariff Updated, Transaction: {1}, Limit: {2}", ID, b, d));
+            onConsole?.Invoke(string.Format("{0} Tariff Updated, Transaction: {1}, Limit: {2}", ID, id, meterStart));
 
-            lock (amn)
+            lock (stateLock)
             {
                 // The start reading also seeds the latest meter, so session energy reads 0 until
                 // meter values arrive.
-                setTransactionId(b);
-                setMeterStartWh(d);
-                setMeterWh(d);
+                setTransactionId(id);
+                setMeterStartWh(meterStart);
+                setMeterWh(meterStart);
 
-                setSessionStart(e);
+                setSessionStart(start);
             }
         }
 
         // Stop Transaction
-        internal void anp(double? b)
+        internal void transactionStopped(double? meterStop)
         {
-            onConsole?.Invoke(string.Format("{0} Transaction Stopped, Final: {1}", ID, b));
+            onConsole?.Invoke(string.Format("{0} Transaction Stopped, Final: {1}", ID, meterStop));
 
-            lock (amn)
+            lock (stateLock)
             {
                 // remember which transaction last ended
                 if (transactionId != null) lastTransaction = transactionId;
@@ -547,7 +549,7 @@ namespace SOLNOTEC.Devices
                 // the status is Faulted or Unavailable.
                 setTransactionId(null);
                 // A null final reading keeps the last meter value instead of clearing it.
-                if (b != null) setMeterWh(b);
+                if (meterStop != null) setMeterWh(meterStop);
 
                 setPowerW(0);
                 setAmps(0);
@@ -555,11 +557,11 @@ namespace SOLNOTEC.Devices
         }
 
         // Transaction seen while charging without a confirmed Start Transaction
-        internal void anm(int b)
+        internal void transactionSeen(int id)
         {
-            onConsole?.Invoke(string.Format("{0} Start Transaction, Transaction: {1}", ID, b));
+            onConsole?.Invoke(string.Format("{0} Start Transaction, Transaction: {1}", ID, id));
 
-            lock (amn)
+            lock (stateLock)
             {
                 // Charging but no transaction known - take the transaction id, unless it is the one that already ended
                 var charging = ocppStatus == "Charging" || ocppStatus == "SuspendedEV" || ocppStatus == "SuspendedEVSE";
@@ -567,17 +569,17 @@ namespace SOLNOTEC.Devices
                 // Example: after transaction 17 stops, a charging report still carrying 17 is
                 // ignored, while 18 is adopted. Nothing changes when an id is already held or the
                 // status is not a charging one.
-                if (transactionId == null && charging && b != lastTransaction) setTransactionId(b);
+                if (transactionId == null && charging && id != lastTransaction) setTransactionId(id);
             }
         }
 
         // Meter: Meter Values sampled values
-        internal void anj(Newtonsoft.Json.Linq.JArray b)
+        internal void meterValues(JArray samples)
         {
-            onConsole?.Invoke(string.Format("{0} Meter Values, Samples: {1}", ID, b?.Count));
+            onConsole?.Invoke(string.Format("{0} Meter Values, Samples: {1}", ID, samples?.Count));
 
             // A null array leaves every reading as it was.
-            if (b == null) return;
+            if (samples == null) return;
 
             // Samples without a context go into the plain variables, and samples with a context
             // are summed into the Other variables; the plain one wins at the end.
@@ -590,7 +592,7 @@ namespace SOLNOTEC.Devices
             double? charge = null;
 
             // Entries that are not JSON objects are skipped.
-            foreach (var sample in b.OfType<JObject>())
+            foreach (var sample in samples.OfType<JObject>())
             {
                 // A sample without a measurand is treated as an energy register reading.
                 var measurand = (string)sample["measurand"] ?? "Energy.Active.Import.Register";
@@ -656,7 +658,7 @@ namespace SOLNOTEC.Devices
 
             // Parsing runs outside the lock and only the assignments are guarded; a quantity
             // missing from this message keeps its previous value.
-            lock (amn)
+            lock (stateLock)
             {
                 if (power != null) setPowerW(power);
                 if (current != null) setAmps(current);
@@ -667,17 +669,17 @@ namespace SOLNOTEC.Devices
         }
 
         // Limit: Applied
-        internal void ank(double b)
+        internal void limitApplied(double limit)
         {
-            onConsole?.Invoke(string.Format("{0} Limit Applied, Amps: {1}", ID, b));
+            onConsole?.Invoke(string.Format("{0} Limit Applied, Amps: {1}", ID, limit));
 
-            lock (amn)
+            lock (stateLock)
             {
                 // Stored as given, without the 6 A to maxAmps clamp used elsewhere, and derive is
                 // not called here.
-                setLimitAmps(b);
+                setLimitAmps(limit);
 
-                ani = true;
+                limitHeld = true;
             }
         }
 
@@ -686,16 +688,16 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke(string.Format("{0} Limit Preset, Amps: {1}", ID, amps));
 
-            lock (amn)
+            lock (stateLock)
             {
                 // Example with maxAmps 32: 40 becomes 32, 3 becomes 6, and 15.5 stays 15.5 because
                 // no rounding is done here.
                 setLimitAmps(System.Math.Max(6, System.Math.Min(maxAmps, amps)));
 
-                ani = true;
+                limitHeld = true;
             }
 
-            // Called after the lock is released; derive takes amn itself.
+            // Called after the lock is released; derive takes stateLock itself.
             derive();
         }
 
@@ -745,7 +747,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("OcppCharger " + ID + " Derive OCPP State");
 
-            lock (amn)
+            lock (stateLock)
             {
                 // Core
                 isAvailable = isConnected;
@@ -777,7 +779,7 @@ namespace SOLNOTEC.Devices
                     }
                 }
 
-                // statusLine and detailLines run while amn is held, so they read one consistent
+                // statusLine and detailLines run while stateLock is held, so they read one consistent
                 // set of fields.
                 statusText = statusLine();
                 canControl = isConnected;
@@ -916,13 +918,13 @@ namespace SOLNOTEC.Devices
         public override void setStart()
         {
             onConsole?.Invoke("OcppCharger " + ID + " setStart");
-            // Nothing is sent and no state changes when amm is null.
-            amm?.remoteStart(this);
+            // Nothing is sent and no state changes when central is null.
+            central?.remoteStart(this);
         }
         public override void setStop()
         {
             onConsole?.Invoke("OcppCharger " + ID + " setStop");
-            amm?.remoteStop(this);
+            central?.remoteStop(this);
         }
 
         // Settings
@@ -932,7 +934,7 @@ namespace SOLNOTEC.Devices
 
             // Only the availability setting is handled. The switch shown in settings follows
             // ocppStatus, so it moves only after a status report changes that value.
-            if (id == cAvailable) amm?.setLocalList(this, on);
+            if (id == cAvailable) central?.setLocalList(this, on);
         }
         // Value settings
         public override void setSettingValue(string id, double value)
@@ -945,7 +947,7 @@ namespace SOLNOTEC.Devices
             // 2 gives 6. limitAmps itself is not changed here.
             var clamped = System.Math.Max(6, System.Math.Min(maxAmps, System.Math.Round(value)));
 
-            amm?.setLimit(this, clamped);
+            central?.setLimit(this, clamped);
         }
 
         // Commands
@@ -954,8 +956,8 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("OcppCharger " + ID + " setCommand " + id);
 
             // Unknown command ids are ignored.
-            if (id == cRestart) amm?.clearLimit(this);
-            else if (id == cUnlock) amm?.unlock(this);
+            if (id == cRestart) central?.clearLimit(this);
+            else if (id == cUnlock) central?.unlock(this);
         }
     }
 }

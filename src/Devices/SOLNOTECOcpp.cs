@@ -78,7 +78,7 @@ namespace SOLNOTEC.Devices
                 lock (Devices) chargers = Devices.Values.ToList();
                 foreach (OcppCharger c in chargers)
                 {
-                    c.anl(this.maxAmps);
+                    c.maxAmpsReported(this.maxAmps);
                     c.derive();
                     onUpdate?.Invoke(c);
                 }
@@ -150,7 +150,7 @@ namespace SOLNOTEC.Devices
             lock (Devices) chargers = Devices.Values.ToList();
             foreach (OcppCharger c in chargers)
             {
-                c.anl(false);
+                c.connectionChanged(false);
                 c.derive();
                 onUpdate?.Invoke(c);
             }
@@ -227,7 +227,7 @@ namespace SOLNOTEC.Devices
             if (old != null && old != socket) _server?.Close(old);
             foreach (OcppCharger c in chargersOf(cpId)) // already-known chargers get their link back up immediately
             {
-                c.anl(true);
+                c.connectionChanged(true);
                 c.derive();
                 announce(c);
             }
@@ -266,7 +266,7 @@ namespace SOLNOTEC.Devices
             foreach (OcppCharger c in chargersOf(cpId))
             {
                 lock (_sync) { if (_stationToSocket.ContainsKey(cpId)) return; } // a fresh socket beat this dead one back - the charger is still online
-                c.anl(false);
+                c.connectionChanged(false);
                 c.derive();
                 onUpdate?.Invoke(c);
             }
@@ -283,15 +283,15 @@ namespace SOLNOTEC.Devices
             {
                 if (Devices.TryGetValue(id, out c)) return c;
                 c = new OcppCharger(cpId, conn);
-                c.amm = this;
+                c.central = this;
                 c.onConsole = _console;
-                c.anl(maxAmps);
+                c.maxAmpsReported(maxAmps);
                 string[] ids;
                 lock (_bootIdentity) _bootIdentity.TryGetValue(cpId, out ids);
-                if (ids != null) c.anj(ids[0], ids[1], ids[2], ids[3]);
+                if (ids != null) c.recordVersion(ids[0], ids[1], ids[2], ids[3]);
                 bool up;
                 lock (_sync) up = _stationToSocket.ContainsKey(cpId);
-                c.anl(up);
+                c.connectionChanged(up);
                 Devices[id] = c;
             }
             c.derive();
@@ -406,7 +406,7 @@ namespace SOLNOTEC.Devices
             {
                 bool charging;
                 double lim;
-                lock (c.amn) { charging = c.ani; lim = c.limitAmps; }
+                lock (c.stateLock) { charging = c.limitHeld; lim = c.limitAmps; }
                 if (charging) setLimit(c, lim);
             }
         }
@@ -446,8 +446,8 @@ namespace SOLNOTEC.Devices
             getCharger(cpId, 1); // the bare-station socket always stands for connector 1
             foreach (OcppCharger c in chargersOf(cpId))
             {
-                c.anj(ids[0], ids[1], ids[2], ids[3]);
-                c.anl(true);
+                c.recordVersion(ids[0], ids[1], ids[2], ids[3]);
+                c.connectionChanged(true);
                 c.derive();
                 announce(c);
             }
@@ -482,8 +482,8 @@ namespace SOLNOTEC.Devices
             else fleet = chargersOf(cpId);
             foreach (OcppCharger c in fleet)
             {
-                c.anl(true);
-                string fault = c.anj(status, err, info);
+                c.connectionChanged(true);
+                string fault = c.connectorStatus(status, err, info);
                 c.derive();
                 announce(c);
                 if (fault != null) onAlert?.Invoke(c, fault);
@@ -497,8 +497,8 @@ namespace SOLNOTEC.Devices
             int conn = OcppCharger.whole(payload["connectorId"]) ?? 1;
             OcppCharger c = getCharger(cpId, conn);
             int id = nextTransactionId();
-            c.anl(true);
-            c.anj(id, OcppCharger.num(payload["meterStart"]) ?? 0, parseTime(payload["timestamp"]));
+            c.connectionChanged(true);
+            c.transactionStarted(id, OcppCharger.num(payload["meterStart"]) ?? 0, parseTime(payload["timestamp"]));
             c.derive();
             announce(c);
             return new JObject { { "transactionId", id }, { "idTagInfo", accepted() } };
@@ -512,7 +512,7 @@ namespace SOLNOTEC.Devices
             {
                 if (tid != null && c.transactionId == tid)
                 {
-                    c.anp(OcppCharger.num(payload["meterStop"]));
+                    c.transactionStopped(OcppCharger.num(payload["meterStop"]));
                     c.derive();
                     onUpdate?.Invoke(c);
                 }
@@ -526,12 +526,12 @@ namespace SOLNOTEC.Devices
             int conn = OcppCharger.whole(payload["connectorId"]) ?? 1;
             if (conn == 0) return new JObject(); // station-level samples carry no per-connector metering
             OcppCharger c = getCharger(cpId, conn);
-            c.anl(true);
+            c.connectionChanged(true);
             int? tid = OcppCharger.whole(payload["transactionId"]);
-            if (tid != null) c.anm(tid.Value);
+            if (tid != null) c.transactionSeen(tid.Value);
             JArray values = payload["meterValue"] as JArray;
             JObject last = values == null ? null : values.OfType<JObject>().LastOrDefault();
-            c.anj(last?["sampledValue"] as JArray);
+            c.meterValues(last?["sampledValue"] as JArray);
             c.derive();
             announce(c);
             return new JObject();
@@ -696,7 +696,7 @@ namespace SOLNOTEC.Devices
             confirmed = error == null && (ctype == "Accepted" || ctype == "Success" || ctype == "" || ctype == "RebootRequired");
             if (ctx.action == "SetChargingProfile" && confirmed && ctx.charger != null)
             {
-                ctx.charger.ank(ctx.limit);
+                ctx.charger.limitApplied(ctx.limit);
                 ctx.charger.derive();
                 onUpdate?.Invoke(ctx.charger);
                 onLimit?.Invoke(ctx.charger, ctx.limit);
@@ -716,7 +716,7 @@ namespace SOLNOTEC.Devices
         internal void remoteStop(OcppCharger charger)
         {
             int? tid;
-            lock (charger.amn) tid = charger.transactionId;
+            lock (charger.stateLock) tid = charger.transactionId;
             onConsole?.Invoke(string.Format("OCPP:Stop:{0}:{1}", charger.ID, tid));
             if (tid == null)
             {

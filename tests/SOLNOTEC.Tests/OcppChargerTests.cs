@@ -13,7 +13,7 @@ namespace SOLNOTEC.Tests
         private static OcppCharger connected()
         {
             var c = new OcppCharger("CP01", 1);
-            c.anl(true);
+            c.connectionChanged(true);
             c.derive();
             return c;
         }
@@ -22,23 +22,23 @@ namespace SOLNOTEC.Tests
         public void StatusGivesStageTextAndAlerts()
         {
             var c = connected();
-            Assert.Null(c.anj("Charging", null, null)); // the first report only records the baseline
-            Assert.Equal(OcppCharger.cUnplugged, c.anj("Available", null, null));
-            Assert.Equal(OcppCharger.cPluggedIn, c.anj("Preparing", "NoError", ""));
+            Assert.Null(c.connectorStatus("Charging", null, null)); // the first report only records the baseline
+            Assert.Equal(OcppCharger.cUnplugged, c.connectorStatus("Available", null, null));
+            Assert.Equal(OcppCharger.cPluggedIn, c.connectorStatus("Preparing", "NoError", ""));
             c.derive();
             Assert.Equal(OcppCharger.cPluggedIn, c.stage);
             Assert.Equal(OcppCharger.cPluggedIn, c.statusText);
-            Assert.Equal(OcppCharger.cFault, c.anj("Faulted", "GroundFailure", "E12"));
+            Assert.Equal(OcppCharger.cFault, c.connectorStatus("Faulted", "GroundFailure", "E12"));
             c.derive();
             Assert.Equal("Fault Ground Failure", c.statusText);
             Assert.Contains("Port Error Ground Failure (E12)", c.details);
             Assert.False(c.canStart);
-            Assert.Null(c.anj("Charging", null, null)); // still plugged in
+            Assert.Null(c.connectorStatus("Charging", null, null)); // still plugged in
             c.derive();
             Assert.Equal(SOLNOTECApplianceStatus.running, c.status);
-            Assert.Equal(OcppCharger.cUnplugged, c.anj("Available", null, null));
+            Assert.Equal(OcppCharger.cUnplugged, c.connectorStatus("Available", null, null));
             Assert.Equal(OcppCharger.cUnplugged, c.lastAlert);
-            c.anl(false);
+            c.connectionChanged(false);
             c.derive();
             Assert.Equal(SOLNOTECApplianceStatus.offline, c.status);
             Assert.Equal("Disconnected", c.statusText);
@@ -49,20 +49,20 @@ namespace SOLNOTEC.Tests
         public void TransactionStartStopAndLateId()
         {
             var c = connected();
-            c.anj("Charging", null, null);
-            c.anj(17, 10000, DateTime.UtcNow.AddMinutes(-65));
-            c.anj(new JArray { new JObject { { "measurand", "Energy.Active.Import.Register" }, { "unit", "kWh" }, { "value", "10.5" } } });
+            c.connectorStatus("Charging", null, null);
+            c.transactionStarted(17, 10000, DateTime.UtcNow.AddMinutes(-65));
+            c.meterValues(new JArray { new JObject { { "measurand", "Energy.Active.Import.Register" }, { "unit", "kWh" }, { "value", "10.5" } } });
             c.derive();
             Assert.True(c.canStop);
             Assert.False(c.canStart);
             Assert.Contains("Added 0.5 kWh", c.details);
             Assert.Contains("Time Charging 1:05", c.details);
-            c.anp(12000);
+            c.transactionStopped(12000);
             Assert.Null(c.transactionId);
             Assert.Equal(12000, c.meterWh);
-            c.anm(17); // the id that just ended is not adopted again
+            c.transactionSeen(17); // the id that just ended is not adopted again
             Assert.Null(c.transactionId);
-            c.anm(18);
+            c.transactionSeen(18);
             Assert.Equal(18, c.transactionId);
         }
 
@@ -70,7 +70,7 @@ namespace SOLNOTEC.Tests
         public void MeterValuesConvertSumSkipAndKeepHighestCurrent()
         {
             var c = connected();
-            c.anj(new JArray
+            c.meterValues(new JArray
             {
                 new JObject { { "measurand", "Power.Active.Import" }, { "unit", "W" }, { "context", "Sample.Periodic" }, { "value", 2300 } },
                 new JObject { { "measurand", "Power.Active.Import" }, { "unit", "W" }, { "context", "Sample.Periodic" }, { "value", 2400 } },
@@ -85,7 +85,7 @@ namespace SOLNOTEC.Tests
             Assert.Equal(12345, c.meterWh);
             Assert.Equal(16.1, c.amps);
             Assert.Null(c.volts);
-            c.anj(new JArray { new JObject { { "measurand", "Power.Active.Import" }, { "unit", "kW" }, { "value", 7.2 } } });
+            c.meterValues(new JArray { new JObject { { "measurand", "Power.Active.Import" }, { "unit", "kW" }, { "value", 7.2 } } });
             Assert.Equal(7200, c.powerW);
         }
 
@@ -93,19 +93,19 @@ namespace SOLNOTEC.Tests
         public void MaxAmpsAndLimitClamps()
         {
             var c = connected();
-            c.anl(40); // limit at the old ceiling follows the new one
+            c.maxAmpsReported(40); // limit at the old ceiling follows the new one
             Assert.Equal(40, c.limitAmps);
             c.presetLimit(20);
-            c.anl(16); // above the new ceiling
+            c.maxAmpsReported(16); // above the new ceiling
             Assert.Equal(16, c.limitAmps);
-            c.anl(2);
+            c.maxAmpsReported(2);
             Assert.Equal(6, c.maxAmps);
-            c.anl(32);
+            c.maxAmpsReported(32);
             c.presetLimit(3);
             Assert.Equal(6, c.limitAmps);
             c.presetLimit(15.5);
             Assert.Equal(15.5, c.limitAmps);
-            Assert.True(c.ani);
+            Assert.True(c.limitHeld);
         }
 
         [Fact]
@@ -132,9 +132,9 @@ namespace SOLNOTEC.Tests
             central.onError = e => sent.Add(e);
             central.onConsole = m => { if (m.StartsWith("OCPP:SetLimit")) sent.Add(m); };
             var c = connected();
-            c.amm = central;
-            c.anj("Charging", null, null);
-            c.anj(7, 0, DateTime.UtcNow);
+            c.central = central;
+            c.connectorStatus("Charging", null, null);
+            c.transactionStarted(7, 0, DateTime.UtcNow);
             c.setStart();
             c.setStop();
             c.setSetting(OcppCharger.cAvailable, false);

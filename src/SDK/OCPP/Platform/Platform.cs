@@ -245,7 +245,7 @@ namespace SOLNOTEC.SDK.OCPP.Platform
                 // A saved value below 6.0 means no limit has been stored, since 0.0 is the seed
                 // and 6 A is the configured minimum. A value of 16.0 is preset on the charger, and
                 // it is also sent as setting OcppCharger.cLimit only while the charger is connected.
-                if (device == null || pending < 6.0 || device.ani) { return; }
+                if (device == null || pending < 6.0 || device.limitHeld) { return; }
                 device.presetLimit(pending);
                 if (device.isConnected) { device.setSettingValue(OcppCharger.cLimit, pending); }
                 onUpdate(device);
