@@ -196,9 +196,9 @@ namespace SOLNOTEC.Tests
             Assert.Null(p.onConsole);
             string flag = Path.Combine(folder.Root, "user", "DriverLogs");
             File.WriteAllText(flag, string.Empty);
-            Wait.Until(() => p.onConsole != null && p.gmp(), "debug up");
+            Wait.Until(() => p.onConsole != null && p.isTesting(), "debug up");
             File.Delete(flag);
-            Wait.Until(() => p.onConsole == null && !p.gmp(), "debug stopped");
+            Wait.Until(() => p.onConsole == null && !p.isTesting(), "debug stopped");
         }
 
         [Fact]

@@ -35,8 +35,8 @@ namespace SOLNOTEC.SDK.Platform
         }
 
         // A read-only line of text
-        public void addLM(string text) {
-            onConsole?.Invoke($"CPLLCIO.addLM({text})");
+        public void addLabel(string text) {
+            onConsole?.Invoke($"CPLLCIO.addLabel({text})");
             Args.Definition.Items.Add(new ConfigurationItem { Id = "LM" + Args.Definition.Items.Count, Label = text, Kind = ConfigurationItemKind.Label, ReadOnly = true });
         }
 

@@ -1,6 +1,6 @@
 /*
  * Base of a platform that the host creates. It keeps what the host hands it and the configuration
- * builder (ege/gmy), checks and stores each apply and hands the errors back to the host, links the
+ * builder (setIO/getIO), checks and stores each apply and hands the errors back to the host, links the
  * platform's device in the background, and pairs each device the platform finds with the host
  * through its extension, routing later updates to it. A debug switch for the concrete platform's
  * assembly turns the console traces on and off through handleDebug.
@@ -82,17 +82,17 @@ namespace SOLNOTEC.SDK.Platform
         }
 
         // The host creation arguments and resources, the configuration builder and its errors
-        protected DriverControllerCreationArgs gmu() { return creationArgs; }
-        protected DriverImplementationResources gmx() { return resources; }
-        protected void ege(CPLLCIO value) { io = value; }
-        protected CPLLCIO gmy() { return io; }
-        protected ConfigurationItemErrors gmz() { return errors; }
+        protected DriverControllerCreationArgs getCreationArgs() { return creationArgs; }
+        protected DriverImplementationResources getResources() { return resources; }
+        protected void setIO(CPLLCIO value) { io = value; }
+        protected CPLLCIO getIO() { return io; }
+        protected ConfigurationItemErrors getErrors() { return errors; }
         // Testing: debug is on
-        public bool gmp() { return testing; }
+        public bool isTesting() { return testing; }
 
         protected virtual ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values) {
             onConsole?.Invoke($"{platformName} CPLLCSDKPlatform.ApplyConfigurationItems(S:{action}, ss:{stepId})");
-            errors = gmy()?.apply(values) ?? new ConfigurationItemErrors();
+            errors = getIO()?.apply(values) ?? new ConfigurationItemErrors();
             foreach (KeyValuePair<string, string> kvp in errors) { onError($"{kvp.Key}: {kvp.Value}"); }
             return handleApplyConfigurationItemsReturn();
         }

@@ -78,24 +78,24 @@ namespace SOLNOTEC.SDK.OCPP.Platform
         private void initPlugin() {
             onConsole?.Invoke("SOLNOTECOcpp;Platform.InitPlugin()");
 
-            ege(new CPLLCIO(gmu(), gmx()));
+            setIO(new CPLLCIO(getCreationArgs(), getResources()));
 
-            if (gmp()) { gmy().onConsole = toConsole; }
-            gmy().onException = new Action<string, Exception>(this.onException);
+            if (isTesting()) { getIO().onConsole = toConsole; }
+            getIO().onException = new Action<string, Exception>(this.onException);
 
-            gmy().addStep("SOLNOTECOcpp_Central");
-            gmy().addLM(centralDevice.URL);
+            getIO().addStep("SOLNOTECOcpp_Central");
+            getIO().addLabel(centralDevice.URL);
             // Port defaults to 9000, within 1024 to 65535; CurrentLimit below defaults to 32 A,
             // within 6 to 80 A.
-            gmy().addNumber("Port", "Prt", "Port number to bind (device may still reconnect when it starts).", 9000, 1024, 65535, true, false);
-            gmy().addString("Path", "Path", "Optional WebSocket path when the charger path does not match chargePointId (standard CP usually leaves blank).", string.Empty, false, false);
-            gmy().addNumber("CurrentLimit", "Amp", "Charging station maximum current (amperes) per charge point.", 32, 6, 80, true, false);
-            gmy().addString("IdTag", "Idt", "Accepted idTag (RFID) when authorization is enabled.", "OCPPTAG", false, false);
+            getIO().addNumber("Port", "Prt", "Port number to bind (device may still reconnect when it starts).", SOLNOTECOcpp.cDefaultPort, 1024, 65535, true, false);
+            getIO().addString("Path", "Path", "Optional WebSocket path when the charger path does not match chargePointId (standard CP usually leaves blank).", string.Empty, false, false);
+            getIO().addNumber("CurrentLimit", "Amp", "Charging station maximum current (amperes) per charge point.", 32, 6, 80, true, false);
+            getIO().addString("IdTag", "Idt", "Accepted idTag (RFID) when authorization is enabled.", "OCPPTAG", false, false);
             // Runs after every item has been added, so it sees the complete definition list.
-            CPLLCIO.fillIn(gmy().Args.Definition.Items);
-            // The same controller instance goes to both the platform and gmy().
-            ConfigurationController = new DelegateDataDrivenConfigurationController(gmy().Args, this.ApplyConfigurationItems);
-            gmy().ConfigurationController = ConfigurationController;
+            CPLLCIO.fillIn(getIO().Args.Definition.Items);
+            // The same controller instance goes to both the platform and getIO().
+            ConfigurationController = new DelegateDataDrivenConfigurationController(getIO().Args, this.ApplyConfigurationItems);
+            getIO().ConfigurationController = ConfigurationController;
         }
 
         private void linkDevice() {
@@ -126,11 +126,11 @@ namespace SOLNOTEC.SDK.OCPP.Platform
                 // is applied; applies for other steps leave the link untouched.
                 bool load = action == DataDrivenConfigurationController.ApplyConfigurationAction.ApplyInitial ||
                     (action == DataDrivenConfigurationController.ApplyConfigurationAction.ApplyStep && stepId == "SOLNOTECOcpp_Central");
-                if (load && gmz().Count == 0) {
-                    int nPort = (int)gmy().getLong("Port");
-                    string nPath = gmy().getString("Path").Trim();
-                    int nAmps = (int)gmy().getLong("CurrentLimit");
-                    string nTag = gmy().getString("IdTag").Trim();
+                if (load && getErrors().Count == 0) {
+                    int nPort = (int)getIO().getLong("Port");
+                    string nPath = getIO().getString("Path").Trim();
+                    int nAmps = (int)getIO().getLong("CurrentLimit");
+                    string nTag = getIO().getString("IdTag").Trim();
                     // A blank or whitespace-only IdTag falls back to "OCPPTAG".
                     central.idTag = nTag.Length > 0 ? nTag : "OCPPTAG";
 
@@ -195,7 +195,7 @@ namespace SOLNOTEC.SDK.OCPP.Platform
             // stops there.
             if (!(device is OcppCharger sd)) { return null; }
 
-            CPLLCSDKPairedAppliance xtn = new CPLLCSDKPairedAppliance(this, sd, gmp(), new Action<CPLLCSDKPairedAppliance>(this.initAppliance));
+            CPLLCSDKPairedAppliance xtn = new CPLLCSDKPairedAppliance(this, sd, isTesting(), new Action<CPLLCSDKPairedAppliance>(this.initAppliance));
             xtn.onApplied = new Action<CPLLCSDKPairedAppliance>(this.applianceApplied);
             // The indexer replaces any earlier wrapper for the same charger ID, so re-pairing
             // leaves only the newest wrapper in the map.
