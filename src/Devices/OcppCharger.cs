@@ -187,9 +187,9 @@ namespace SOLNOTEC.Devices
         }
 
         // Identity: identity setter
-        private void setIdentity(string b)
+        private void setIdentity(string value)
         {
-            chargerIdentity = b;
+            chargerIdentity = value;
         }
         
         // Identity: Connector ID
@@ -199,9 +199,9 @@ namespace SOLNOTEC.Devices
         }
 
         // Identity: Connector ID setter
-        private void setConnectorId(int b)
+        private void setConnectorId(int value)
         {
-            connectorNumber = b;
+            connectorNumber = value;
         }
 
         // Status: OCPP status publicly available
@@ -211,9 +211,9 @@ namespace SOLNOTEC.Devices
         }
 
         // Status: OCPP status setter
-        private void setOcppStatus(string b)
+        private void setOcppStatus(string value)
         {
-            currentStatus = b;
+            currentStatus = value;
         }
 
         // Error code: Error reported
@@ -223,9 +223,9 @@ namespace SOLNOTEC.Devices
         }
 
         // Error code: Error reported setter
-        private void setErrorCode(string b)
+        private void setErrorCode(string value)
         {
-            currentError = b;
+            currentError = value;
         }
 
         // Error information: Error
@@ -235,9 +235,9 @@ namespace SOLNOTEC.Devices
         }
 
         // Error information: Error setter
-        private void setErrorInfo(string b)
+        private void setErrorInfo(string value)
         {
-            currentErrorInfo = b;
+            currentErrorInfo = value;
         }
 
         // Availability: Connected
@@ -247,9 +247,9 @@ namespace SOLNOTEC.Devices
         }
 
         // Availability: Connected setter
-        private void setConnected(bool b)
+        private void setConnected(bool value)
         {
-            connected = b;
+            connected = value;
         }
 
         // Plugged in: Vehicle plugged in
@@ -259,9 +259,9 @@ namespace SOLNOTEC.Devices
         }
 
         // Plugged in: Vehicle plugged in setter
-        private void setPluggedIn(bool b)
+        private void setPluggedIn(bool value)
         {
-            pluggedIn = b;
+            pluggedIn = value;
         }
 
         // Transaction ID: Transaction ID
@@ -271,9 +271,9 @@ namespace SOLNOTEC.Devices
         }
 
         // Transaction ID: Transaction ID setter
-        private void setTransactionId(int? b)
+        private void setTransactionId(int? value)
         {
-            currentTransaction = b;
+            currentTransaction = value;
         }
 
         // Session start: Session start time
@@ -283,9 +283,9 @@ namespace SOLNOTEC.Devices
         }
 
         // Session start: Session start time setter
-        private void setSessionStart(DateTime? b)
+        private void setSessionStart(DateTime? value)
         {
-            startTime = b;
+            startTime = value;
         }
 
         // Meter at start: Meter reading at session start
@@ -295,9 +295,9 @@ namespace SOLNOTEC.Devices
         }
 
         // Meter at start: Meter reading at session start setter
-        private void setMeterStartWh(double? b)
+        private void setMeterStartWh(double? value)
         {
-            startMeter = b;
+            startMeter = value;
         }
 
         // Meter: Latest meter reading
@@ -307,9 +307,9 @@ namespace SOLNOTEC.Devices
         }
 
         // Meter: Latest meter reading setter
-        private void setMeterWh(double? b)
+        private void setMeterWh(double? value)
         {
-            lastMeter = b;
+            lastMeter = value;
         }
 
         // Power: Latest power reading
@@ -319,9 +319,9 @@ namespace SOLNOTEC.Devices
         }
 
         // Power: Latest power reading setter
-        private void setPowerW(double? b)
+        private void setPowerW(double? value)
         {
-            lastPower = b;
+            lastPower = value;
         }
 
         // Current: Current in amps
@@ -331,9 +331,9 @@ namespace SOLNOTEC.Devices
         }
 
         // Current: Current in amps setter
-        private void setAmps(double? b)
+        private void setAmps(double? value)
         {
-            lastAmps = b;
+            lastAmps = value;
         }
 
         // Voltage: Voltage
@@ -343,9 +343,9 @@ namespace SOLNOTEC.Devices
         }
 
         // Voltage: Voltage setter
-        private void setVolts(double? b)
+        private void setVolts(double? value)
         {
-            lastVolts = b;
+            lastVolts = value;
         }
 
         // State of charge: State of charge
@@ -355,9 +355,9 @@ namespace SOLNOTEC.Devices
         }
 
         // State of charge: State of charge setter
-        private void setSoc(double? b)
+        private void setSoc(double? value)
         {
-            lastSoc = b;
+            lastSoc = value;
         }
 
         // Limit set: Limit set
@@ -367,9 +367,9 @@ namespace SOLNOTEC.Devices
         }
 
         // Limit set: Limit set setter
-        private void setLimitAmps(double b)
+        private void setLimitAmps(double value)
         {
-            currentLimit = b;
+            currentLimit = value;
         }
 
         // Max amps: Max amps from Max Rate
@@ -379,9 +379,9 @@ namespace SOLNOTEC.Devices
         }
 
         // Max amps: Max amps from Max Rate setter
-        private void setMaxAmps(int b)
+        private void setMaxAmps(int value)
         {
-            maxRate = b;
+            maxRate = value;
         }
         
         // Session energy: Watt hours since session start

@@ -424,10 +424,10 @@ namespace SOLNOTEC.Devices
             {
                 if (!result) setGridType(cpId, index + 1);
             };
-            JObject dr = new JObject();
-            dr.Add("key", "NumberOfPhases");
-            dr.Add("value", cGridTypes[index]);
-            sendCall(cpId, "ChangeConfiguration", dr, ctx);
+            JObject payload = new JObject();
+            payload.Add("key", "NumberOfPhases");
+            payload.Add("value", cGridTypes[index]);
+            sendCall(cpId, "ChangeConfiguration", payload, ctx);
         }
 
         private void sendFrame(string socket, JArray frame)
@@ -575,26 +575,26 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("OCPP:Send:" + cpId + ":" + action);
             string mid = Guid.NewGuid().ToString("N");
-            CallContext g = context ?? new CallContext();
-            g.action = action; g.chargePointId = cpId; g.attempted = DateTime.UtcNow;
-            g.frame = new JArray { 2, mid, action, payload }.ToString(Formatting.None);
+            CallContext call = context ?? new CallContext();
+            call.action = action; call.chargePointId = cpId; call.attempted = DateTime.UtcNow;
+            call.frame = new JArray { 2, mid, action, payload }.ToString(Formatting.None);
             lock (_sync)
             {
                 if (!_stationToSocket.ContainsKey(cpId))
                 {
-                    g = null;
+                    call = null;
                 }
                 else
                 {
                     foreach (string stale in _pending.Where(p => p.Value.action == "DataTransfer" && p.Value.done == null).Select(p => p.Key).ToList())
                         _pending.Remove(stale);
-                    _pending[mid] = g;
+                    _pending[mid] = call;
                     Queue<string> q;
                     if (!_queues.TryGetValue(cpId, out q)) _queues[cpId] = q = new Queue<string>();
                     q.Enqueue(mid);
                 }
             }
-            if (g == null) { onError?.Invoke("OCPP:Send:" + cpId + ":" + action + ":NotConnected"); return false; }
+            if (call == null) { onError?.Invoke("OCPP:Send:" + cpId + ":" + action + ":NotConnected"); return false; }
             pump(cpId);
             return true;
         }

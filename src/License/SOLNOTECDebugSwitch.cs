@@ -29,9 +29,9 @@ namespace SOLNOTEC.License
         // Setters / Getters
         public SOLNOTECLogger Logger { get; private set; } = new SOLNOTECLogger();
         public bool isOn { get { return debugOn; } }
-        private void setLogger(SOLNOTECLogger b) { Logger = b; }
-        private void setOn(bool b) { debugOn = b; }
-        private void setDriverVersion(string b) { version = b; }
+        private void setLogger(SOLNOTECLogger value) { Logger = value; }
+        private void setOn(bool value) { debugOn = value; }
+        private void setDriverVersion(string value) { version = value; }
 
         // Constructor for the debug switch, pass the calling assembly and the module name to include in the console messages, and whether to start up the driver
         public SOLNOTECDebugSwitch(Assembly assembly, string module, bool atStart)
@@ -73,7 +73,6 @@ namespace SOLNOTEC.License
             var assemblyName = callerAssembly.GetName().Name;
 
             setDriverVersion(SOLNOTECLicenseFiles.driverVersion(callerAssembly));
-            if (driverVersion == "") setDriverVersion("");
 
             onConsole?.Invoke("DebugSwitch Start " + assemblyName);
 
@@ -179,22 +178,22 @@ namespace SOLNOTEC.License
             // console prefixed with the module name.
             if (Logger.displayMessage == null) Logger.displayMessage = printMessage;
         }
-        private void flagException(string b, Exception d)
+        private void flagException(string where, Exception ex)
         {
-            onException?.Invoke(b, d);
+            onException?.Invoke(where, ex);
         }
 
-        private void flagChanged(bool b)
+        private void flagChanged(bool isSet)
         {
             refresh();
         }
-        private void pollException(string b, Exception d)
+        private void pollException(string where, Exception ex)
         {
-            onException?.Invoke(b, d);
+            onException?.Invoke(where, ex);
         }
-        private void printMessage(string b)
+        private void printMessage(string message)
         {
-            CrestronConsole.PrintLine(moduleName + " " + b);
+            CrestronConsole.PrintLine(moduleName + " " + message);
         }
     }
 }

@@ -150,7 +150,7 @@ namespace SOLNOTEC.SDK.OCPP.Platform
             return handleApplyConfigurationItemsReturn();
         }
 
-        private void makeIt(string ip, int port, string path, int amps) {
+        private void makeIt(string key, int port, string path, int amps) {
             onConsole?.Invoke($"OCPP Central.MakeIt(S:SOLNOTECOcppSDStandard, prt:{port}, pth:{path}, amp:{amps})");
             try {
                 // The disposed check runs both before linking and after it, because Link can take
@@ -193,13 +193,13 @@ namespace SOLNOTEC.SDK.OCPP.Platform
             onConsole?.Invoke($"OCPP Central.MakePairedAppliance( id: {device.ID}");
             // Only OcppCharger devices get a wrapper; anything else returns null, and addDevice
             // stops there.
-            if (!(device is OcppCharger sd)) { return null; }
+            if (!(device is OcppCharger charger)) { return null; }
 
-            CPLLCSDKPairedAppliance xtn = new CPLLCSDKPairedAppliance(this, sd, isTesting(), new Action<CPLLCSDKPairedAppliance>(this.initAppliance));
+            CPLLCSDKPairedAppliance xtn = new CPLLCSDKPairedAppliance(this, charger, isTesting(), new Action<CPLLCSDKPairedAppliance>(this.initAppliance));
             xtn.onApplied = new Action<CPLLCSDKPairedAppliance>(this.applianceApplied);
             // The indexer replaces any earlier wrapper for the same charger ID, so re-pairing
             // leaves only the newest wrapper in the map.
-            lock (appliances) { appliances[sd.ID] = xtn; }
+            lock (appliances) { appliances[charger.ID] = xtn; }
             return xtn;
         }
 
@@ -217,15 +217,15 @@ namespace SOLNOTEC.SDK.OCPP.Platform
             } catch (Exception ex) { onException("OCPP Central.UpdateDevice", ex); }
         }
 
-        private void triggerAlert(SOLNOTECBaseDevice d, string e) {
-            onConsole?.Invoke($"OCPP Central.TriggerAlert(ID:{d.ID} {e}");
+        private void triggerAlert(SOLNOTECBaseDevice device, string alert) {
+            onConsole?.Invoke($"OCPP Central.TriggerAlert(ID:{device.ID} {alert}");
 
             try {
                 CPLLCSDKPairedAppliance xtn;
                 // An ID with no paired wrapper is ignored, and the bool returned by alert is
                 // discarded.
-                lock (appliances) { appliances.TryGetValue(d.ID, out xtn); }
-                xtn?.alert(e);
+                lock (appliances) { appliances.TryGetValue(device.ID, out xtn); }
+                xtn?.alert(alert);
             } catch (Exception ex) { onException("OCPP Central.RemoveDevice", ex); }
         }
 
@@ -286,12 +286,12 @@ namespace SOLNOTEC.SDK.OCPP.Platform
             onConsole?.Invoke("OCPP Central.InvalidIP()");
         }
 
-        private void connected(string m) {
-            onConsole?.Invoke($"OCPP Central(m:{m}).Connected");
+        private void connected(string cpId) {
+            onConsole?.Invoke($"OCPP Central(m:{cpId}).Connected");
         }
 
-        private void disconnected(string m) {
-            onConsole?.Invoke($"OCPP Central(m:{m}).Disconnected");
+        private void disconnected(string cpId) {
+            onConsole?.Invoke($"OCPP Central(m:{cpId}).Disconnected");
         }
     }
 }
