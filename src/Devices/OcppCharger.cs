@@ -692,7 +692,7 @@ namespace SOLNOTEC.Devices
             {
                 // Example with maxAmps 32: 40 becomes 32, 3 becomes 6, and 15.5 stays 15.5 because
                 // no rounding is done here.
-                setLimitAmps(System.Math.Max(6, System.Math.Min(maxAmps, amps)));
+                setLimitAmps(Math.Max(6, Math.Min(maxAmps, amps)));
 
                 limitHeld = true;
             }
@@ -702,41 +702,41 @@ namespace SOLNOTEC.Devices
         }
 
         // Helpers: a value may arrive as a quoted string (station-dependent)
-        public static double? num(Newtonsoft.Json.Linq.JToken token)
+        public static double? num(JToken token)
         {
             // A missing token or JSON null gives null.
-            if (token == null || token.Type == Newtonsoft.Json.Linq.JTokenType.Null) return null;
+            if (token == null || token.Type == JTokenType.Null) return null;
 
             // A JValue is turned into text with the invariant culture and parsed back, so both
             // 12.5 and "12.5" give 12.5. Other token kinds fall back to ToString, and anything
             // unparseable gives null.
-            var jValue = token as Newtonsoft.Json.Linq.JValue;
+            var jValue = token as JValue;
 
             // Invariant culture: a "." separator, never a locale comma
             return double.TryParse((jValue?.Value != null ? Convert.ToString(jValue.Value, CultureInfo.InvariantCulture) : token.ToString()), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : (double?)null;
         }
 
         // Whole number from a JSON token
-        public static int? whole(Newtonsoft.Json.Linq.JToken token)
+        public static int? whole(JToken token)
         {
             var n = num(token);
 
             // Math.Round rounds half to even, so 2.5 gives 2 and 3.5 gives 4; null or a magnitude
             // of int.MaxValue or more gives null.
-            return n != null && System.Math.Abs(((double)n)) < int.MaxValue ? (int?)System.Math.Round(((double)n)) : null;
+            return n != null && Math.Abs(n.Value) < int.MaxValue ? (int?)Math.Round(n.Value) : null;
         }
 
         // String from a JSON token
-        public static string text(Newtonsoft.Json.Linq.JToken token)
+        public static string text(JToken token)
         {
-            var jValue = token as Newtonsoft.Json.Linq.JValue;
+            var jValue = token as JValue;
 
             // Objects, arrays and JSON null give null.
             if (jValue == null || jValue.Value == null) return null;
 
             // Numbers and booleans are rendered with the invariant culture, so 1.5 stays 1.5 and
             // true becomes True.
-            var s = token.Type == Newtonsoft.Json.Linq.JTokenType.String ? (string)token : Convert.ToString(jValue.Value, CultureInfo.InvariantCulture);
+            var s = token.Type == JTokenType.String ? (string)token : Convert.ToString(jValue.Value, CultureInfo.InvariantCulture);
 
             // Blank text becomes null; anything else is trimmed.
             return string.IsNullOrWhiteSpace(s) ? null : s.Trim();
@@ -945,7 +945,7 @@ namespace SOLNOTEC.Devices
 
             // Rounded and clamped before sending: with maxAmps 32, 15.6 gives 16, 40 gives 32 and
             // 2 gives 6. limitAmps itself is not changed here.
-            var clamped = System.Math.Max(6, System.Math.Min(maxAmps, System.Math.Round(value)));
+            var clamped = Math.Max(6, Math.Min(maxAmps, Math.Round(value)));
 
             central?.setLimit(this, clamped);
         }

@@ -73,7 +73,7 @@ namespace SOLNOTEC.Devices
             try
             {
                 _password = password ?? string.Empty;
-                this.maxAmps = System.Math.Max(6, maxAmps);
+                this.maxAmps = Math.Max(6, maxAmps);
                 List<OcppCharger> chargers;
                 lock (Devices) chargers = Devices.Values.ToList();
                 foreach (OcppCharger c in chargers)
@@ -276,7 +276,7 @@ namespace SOLNOTEC.Devices
         private OcppCharger getCharger(string cpId, int connector)
         {
             onConsole?.Invoke(string.Format("OCPP:GetCharger:{0}:{1}", cpId, connector));
-            int conn = System.Math.Max(1, connector); // connectorId 0 is the station itself in OCPP
+            int conn = Math.Max(1, connector); // connectorId 0 is the station itself in OCPP
             string id = connector <= 1 ? cpId : string.Format("{0}#{1}", cpId, connector);
             OcppCharger c;
             lock (Devices)
@@ -398,7 +398,7 @@ namespace SOLNOTEC.Devices
         private void configure(string cpId)
         {
             onConsole?.Invoke("OCPP:Configure:" + cpId);
-            int sec = System.Math.Max(10, meterSeconds);
+            int sec = Math.Max(10, meterSeconds);
             sendCall(cpId, "ChangeConfiguration", new JObject { { "key", "MeterValueSampleInterval" }, { "value", sec.ToString(NumberFormatInfo.InvariantInfo) } }, null);
             setGridType(cpId, 0);
             sendCall(cpId, "TriggerMessage", new JObject { { "requestedMessage", "StatusNotification" } }, null); // make each connector report its current state
@@ -451,7 +451,7 @@ namespace SOLNOTEC.Devices
                 c.derive();
                 announce(c);
             }
-            return new JObject { { "status", "Accepted" }, { "currentTime", timestamp() }, { "interval", System.Math.Max(30, heartbeatSeconds) } };
+            return new JObject { { "status", "Accepted" }, { "currentTime", timestamp() }, { "interval", Math.Max(30, heartbeatSeconds) } };
         }
 
         private JObject handleStatus(string cpId, JObject payload)
@@ -562,7 +562,7 @@ namespace SOLNOTEC.Devices
             lock (_sync)
             {
                 long now = (long)(DateTime.UtcNow - new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
-                _lastTransactionId = System.Math.Max(_lastTransactionId + 1, now);
+                _lastTransactionId = Math.Max(_lastTransactionId + 1, now);
                 return (int)(_lastTransactionId % int.MaxValue);
             }
         }
