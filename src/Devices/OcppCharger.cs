@@ -122,7 +122,7 @@ namespace SOLNOTEC.Devices
         internal bool limitHeld;               // Limit set here and held
 
 
-        // For protecting data while setting or using and can't
+        // Guards the state fields while they are set or read
         internal readonly object stateLock = new object();
 
         // Constructor for the OCPP charger

@@ -680,7 +680,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("OCPP:HandleReply:" + cpId + ":" + messageId + ":" + error);
             CallContext ctx;
-            string ctype;
+            string outcome;
             bool confirmed;
             lock (_sync)
             {
@@ -690,10 +690,10 @@ namespace SOLNOTEC.Devices
             }
             pump(cpId);
             if (ctx == null) return;
-            ctype = error ?? result?["status"]?.ToString() ?? string.Empty;
-            onConsole?.Invoke("OCPP:Outcome:" + cpId + ":" + ctx.action + ":" + ctype);
-            ctx.reported = ctype;
-            confirmed = error == null && (ctype == "Accepted" || ctype == "Success" || ctype == "" || ctype == "RebootRequired");
+            outcome = error ?? result?["status"]?.ToString() ?? string.Empty;
+            onConsole?.Invoke("OCPP:Outcome:" + cpId + ":" + ctx.action + ":" + outcome);
+            ctx.reported = outcome;
+            confirmed = error == null && (outcome == "Accepted" || outcome == "Success" || outcome == "" || outcome == "RebootRequired");
             if (ctx.action == "SetChargingProfile" && confirmed && ctx.charger != null)
             {
                 ctx.charger.limitApplied(ctx.limit);
@@ -702,7 +702,7 @@ namespace SOLNOTEC.Devices
                 onLimit?.Invoke(ctx.charger, ctx.limit);
             }
             if (!confirmed && ctx.charger != null)
-                onError?.Invoke("OCPP:Send:" + ctx.charger.Name + ":" + ctx.action + ":" + ctype);
+                onError?.Invoke("OCPP:Send:" + ctx.charger.Name + ":" + ctx.action + ":" + outcome);
             try { ctx.done?.Invoke(confirmed); }
             catch (Exception ex) { onException?.Invoke("OCPP:Send:" + cpId + ":Done:" + ctx.action, ex); }
         }
