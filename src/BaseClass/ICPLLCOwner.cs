@@ -14,7 +14,7 @@ namespace SOLNOTEC.BaseClass
     {
         DriverEntity Entity { get; }
         Dictionary<string, string> eDict { get; }
-        CPLLCSDKNamedData nd { get; }
+        CPLLCSDKNamedData namedData { get; }
         CPLLCSDKSettings Settings { get; }
     }
 }

@@ -100,7 +100,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void updateUI() { update(); }
 
-        private void live(string name, object value) { owner.nd.setLive(name, value); }
+        private void live(string name, object value) { owner.namedData.setLive(name, value); }
 
         private void addCommand(string name, Action<DriverEntityValue?> run) {
             owner.Entity.AddCommand(name, value => {

@@ -60,8 +60,8 @@ namespace SOLNOTEC.SDK.Device
         // The attributes that do not change: the button's name and text
         public void establishProperties() {
             onConsole?.Invoke($"CPLLCSDKDeviceButton.establishProperties() {getButton().Name}");
-            getOwner().nd.setLive("name", getButton().Name);
-            getOwner().nd.setLive("text", getOwner().Settings.textClose);
+            getOwner().namedData.setLive("name", getButton().Name);
+            getOwner().namedData.setLive("text", getOwner().Settings.textClose);
         }
 
         public void Link() {
@@ -102,7 +102,7 @@ namespace SOLNOTEC.SDK.Device
         // Pushes the availability; the entity passes it on only when it changed
         public void updateUI() {
             onConsole?.Invoke($"CPLLCSDKDeviceButton.updateUI() {getButton().Name}");
-            getOwner().nd.setLive("isAvailable", getButton().isAvailable);
+            getOwner().namedData.setLive("isAvailable", getButton().isAvailable);
         }
 
         public void Dispose() {

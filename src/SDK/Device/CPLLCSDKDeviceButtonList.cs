@@ -41,7 +41,7 @@ namespace SOLNOTEC.SDK.Device
 
         // How the list shows a button's level on the owner's entity
         protected Action<string, int> feedbacks() {
-            return (name, level) => getOwner().nd.setLive(name, level);
+            return (name, level) => getOwner().namedData.setLive(name, level);
         }
 
         public void Link() {

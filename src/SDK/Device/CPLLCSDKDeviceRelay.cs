@@ -70,8 +70,8 @@ namespace SOLNOTEC.SDK.Device
         // Pushes the relay's values; the entity passes on only those that changed
         public void update() {
             onConsole?.Invoke($"CPLLCSDKDeviceRelay.update() {getRelay().Name}");
-            getOwner().nd.setLive("on", getRelay().isOn);
-            getOwner().nd.setLive("isAvailable", getRelay().isAvailable);
+            getOwner().namedData.setLive("on", getRelay().isOn);
+            getOwner().namedData.setLive("isAvailable", getRelay().isAvailable);
         }
 
         public void updateUIInitialize() { update(); }

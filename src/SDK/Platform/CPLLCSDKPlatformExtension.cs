@@ -1,6 +1,6 @@
 /*
  * The host entity of one paired device. Its SDK device establishes attributes, commands and events
- * on it and records each in eDict, so an empty eDict means the entity is not built yet. nd keeps
+ * on it and records each in eDict, so an empty eDict means the entity is not built yet. namedData keeps
  * the live values the entity shows and the saved values that persist per paired device. Applies
  * and traces go through the owning platform; onEnd publishes the entity's values.
  */
@@ -36,11 +36,11 @@ namespace SOLNOTEC.SDK.Platform
         public CPLLCIO cio { get; set; }
         // Name (attribute, command or event) to what it is
         public Dictionary<string, string> eDict { get; } = new Dictionary<string, string>();
-        public CPLLCSDKNamedData nd { get; }
+        public CPLLCSDKNamedData namedData { get; }
 
         protected CPLLCSDKPlatformExtension(CPLLCSDKPlatform owner, string id) {
             this.owner = owner;
-            nd = new CPLLCSDKNamedData(this, owner.Module + "_" + id);
+            namedData = new CPLLCSDKNamedData(this, owner.Module + "_" + id);
             ConfigurationController = new DelegateDataDrivenConfigurationController(new DataDrivenConfigurationArgs(), ApplyConfigurationItems);
         }
 

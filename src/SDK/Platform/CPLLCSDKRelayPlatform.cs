@@ -280,15 +280,15 @@ namespace SOLNOTEC.SDK.Platform
             // sends ("Status", "Run"). A title with no match is ignored.
             string[] line = displayLines.FirstOrDefault(d => d[0] == title || d[1] == title);
             if (line == null) { return; }
-            // A null text is stored as an empty string. The text is kept in the line even when nd
+            // A null text is stored as an empty string. The text is kept in the line even when namedData
             // is null, so pushDisplayFeedback can send it later.
             line[2] = text ?? string.Empty;
-            nd?.setLive(line[0], line[2]);
+            namedData?.setLive(line[0], line[2]);
         }
 
         private void pushDisplayFeedback() {
             onConsole?.Invoke($"SOLNOTECRelay->{getSensor().Name} " + nameof(pushDisplayFeedback) + $" (n:{displayLines.Count})");
-            foreach (string[] line in displayLines) { nd?.setLive(line[0], line[2]); }
+            foreach (string[] line in displayLines) { namedData?.setLive(line[0], line[2]); }
         }
     }
 

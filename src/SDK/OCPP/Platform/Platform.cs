@@ -233,14 +233,14 @@ namespace SOLNOTEC.SDK.OCPP.Platform
             onConsole?.Invoke("OCPP Central.DeviceApplied");
             // Seeds the saved limit with 0.0. applianceApplied reads this key and limitChanged
             // writes it.
-            appliance.nd.addSaved("SOLNOTECOcpp Limit", 0.0);
+            appliance.namedData.addSaved("SOLNOTECOcpp Limit", 0.0);
         }
 
         private void applianceApplied(CPLLCSDKPairedAppliance appliance) {
             onConsole?.Invoke("OCPP Central.Applied");
 
             try {
-                double pending = appliance.nd.getSaved("SOLNOTECOcpp Limit", 0.0);
+                double pending = appliance.namedData.getSaved("SOLNOTECOcpp Limit", 0.0);
                 OcppCharger device = findCharger(appliance);
                 // A saved value below 6.0 means no limit has been stored, since 0.0 is the seed
                 // and 6 A is the configured minimum. A value of 16.0 is preset on the charger, and
@@ -260,7 +260,7 @@ namespace SOLNOTEC.SDK.OCPP.Platform
                 lock (appliances) { appliances.TryGetValue(device.ID, out xtn); }
                 // The limit is stored under the same key that applianceApplied reads, so the next
                 // apply restores it.
-                xtn?.nd.storeSaved("SOLNOTECOcpp Limit", limit);
+                xtn?.namedData.storeSaved("SOLNOTECOcpp Limit", limit);
             } catch (Exception ex) { onException("OCPP Central.DeviceChangedLevel", ex); }
         }
 
